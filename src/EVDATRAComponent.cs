@@ -113,6 +113,7 @@ namespace PlatformPlugin
             ReceiveTcpdataThread = new Thread(processReceivePLCData);
             ReceiveTcpdataThread.IsBackground = true;
             ReceiveTcpdataThread.Start();
+            new Thread(processReceive) { IsBackground = true }.Start();
             packageIdList = new List<PackageIDMatch>();
 
             bindInterval[0] = RuntimeConfig.Instance.PLCCfg.PackageIDPLCCfg.BindingCfg.BindIntervalMin;
@@ -150,9 +151,6 @@ namespace PlatformPlugin
             server.RawMsgReceiveHandler += OnMessageReceive;
             server.Start();
 
-            PLCStateThread = new Thread(PLCStateRefresh) { IsBackground = true };
-            PLCStateThread.Start();
-
             if (server.Start() != 0)
             {
                 LogHelper.Log.Error("[PluginEVDATRA][EVDATRAComponent][Start] 启动新北洋_京东PLC Server, 连接PLC客户端失败.");
@@ -164,6 +162,8 @@ namespace PlatformPlugin
             else
             {
                 LogHelper.Log.Info("[PluginEVDATRA][EVDATRAComponent][Start] 启动新北洋_京东PLC Server, 连接PLC客户端成功.");
+                PLCStateThread = new Thread(PLCStateRefresh) { IsBackground = true };
+                PLCStateThread.Start();
                 //连接PLC成功, 推送PLC在线信息
                 NotificationManager.Register("总包PLC", PLCNotifyID, DeviceStatus.EStatus.ENormal, GroupType.ETypePLC);
                 return 0;
@@ -411,7 +411,7 @@ namespace PlatformPlugin
 
         public override void Stop()
         {
-            // Clearing the flag first lets all three worker loops exit, so the Joins below can
+            // Clearing the flag first lets the worker loops exit, so the Joins below can
             // return. Each loop sleeps for at most 2 s, so a Join waits at most about that long
             // after its thread's current pass.
             isRunning = false;
@@ -501,11 +501,11 @@ namespace PlatformPlugin
                         CAMERA_STATE_CODE = 0;
                         foreach (var lostLocation in lostCam)
                         {
-                            // Only positions below 6 set a bit. For example, front and left
-                            // offline set bits 2 and 4, giving 0x14. The down position (6) and
-                            // unnamed cameras (0) are tracked in lostCam but never reach the byte.
+                            // Each offline position sets its own bit. For example, front and left
+                            // offline set bits 2 and 4, giving 0x14; down sets bit 6 and an
+                            // unnamed camera (0) sets bit 0.
                             short s = (short)lostLocation;
-                            if (s < 6)
+                            if (s <= 6)
                                 CAMERA_STATE_CODE = ReplaceTargetBit(s, true, CAMERA_STATE_CODE);
                         }
 
@@ -812,11 +812,11 @@ namespace PlatformPlugin
             // next number.
             codenum++;
 
-            // carNum is only set when PackageID has an underscore. A plain number like "300"
-            // splits into one part and sends "0000".
+            // carNum is the part of PackageID before any underscore, so a plain trolley number
+            // like "300" is sent as it is.
             var carnums = codeData.carData.PackageID.Split('_');
             RequstDataModel packetmodel = new RequstDataModel();
-            if (carnums.Length >= 2)
+            if (carnums.Length >= 1)
             {
                 packetmodel.carNum = carnums[0];
             }

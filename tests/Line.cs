@@ -143,10 +143,13 @@ namespace PlatformPlugin.Tests
             throw new Xunit.Sdk.XunitException("no parcel frame");
         }
 
-        public static byte[] Frame(int length, int type, int id, string body)
+        /// <summary>
+        /// A sorting-server frame: length (body plus 8), type, id, all big-endian, then the body.
+        /// </summary>
+        public static byte[] Frame(int type, int id, string body)
         {
             var bytes = Encoding.UTF8.GetBytes(body);
-            return new[] { length, type, id }.SelectMany(v => BitConverter.GetBytes(v).Reverse()).Concat(bytes).ToArray();
+            return new[] { bytes.Length + 8, type, id }.SelectMany(v => BitConverter.GetBytes(v).Reverse()).Concat(bytes).ToArray();
         }
 
         private static int BigEndian(byte[] data, int offset)
@@ -189,6 +192,15 @@ namespace PlatformPlugin.Tests
                 Weight = weight,
                 VolumeInfo = new VolumeData { Length = 300.6, Width = 200, Height = 100 },
             });
+        }
+
+        /// <summary>
+        /// Tells the component that a code camera went online or offline, as the host does.
+        /// </summary>
+        public void Camera(string key, bool online)
+        {
+            EventCenter.Instance.Notify(EventCenter.EventID.Message_Camera_OnlineStatus,
+                new EventData(null, new CameraStatusArgs { CameraKey = key, IsOnline = online }));
         }
 
         public static SingleCodeInfo Code(string code, SingleCodeInfo.CodeType type = SingleCodeInfo.CodeType.BarCode)
