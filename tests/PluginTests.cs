@@ -1,7 +1,12 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
+using LogisticsBaseCSharp;
+using LogisticsPlatformConfig;
+using LogisticsPlatformTools;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,7 +66,56 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job6_OfflineCamerasSetTheirBitsInTheHeartbeatReply()
+        public void Job3_ThePlcNotificationFollowsThePlcLink()
+        {
+            using (var line = new Line())
+            {
+                line.Start();
+                line.WaitPrinted("notification " + PLCNotification + "EDisconnect");
+                using (line.ConnectPlc())
+                {
+                    line.WaitPrinted("notification " + PLCNotification + "ENormal");
+                }
+            }
+        }
+
+        [Fact]
+        public void Job4_ATrolleyFrameAfterJunkAndSplitOverTwoReadsIsAnsweredAsType60()
+        {
+            using (var line = new Line())
+            {
+                line.Start();
+                using (var plc = line.ConnectPlc())
+                {
+                    var trolley = Line.Trolley(0x1234);
+                    var first = new byte[] { 0x01, 0x7e, 0x0d }.Concat(trolley.Take(10)).ToArray();
+                    plc.Write(first, 0, first.Length);
+                    Thread.Sleep(100);
+                    plc.Write(trolley, 10, 13);
+                    trolley[3] = 0x60;
+                    Assert.Equal(trolley, Line.Read(plc, 23));
+                }
+            }
+        }
+
+        [Fact]
+        public void Job4_AnUnknownFrameIsLoggedAndTheNextOneStillRead()
+        {
+            using (var line = new Line())
+            {
+                line.Start();
+                using (var plc = line.ConnectPlc())
+                {
+                    var bytes = new byte[] { 0x7e, 0x0a, 0x05, 0x99, 0x00 }.Concat(PlcHeartbeat).ToArray();
+                    plc.Write(bytes, 0, bytes.Length);
+                    Assert.Equal(0x80, Line.Read(plc, 10)[3]);
+                    line.WaitPrinted("收到未知的信息: 7E-0A-05-99-00.");
+                }
+            }
+        }
+
+        [Fact]
+        public void Job5_6_TheHeartbeatReplyEchoesTheSequenceWithABitPerOfflineCamera()
         {
             using (var line = new Line())
             {
@@ -71,11 +125,63 @@ namespace PlatformPlugin.Tests
                     line.Camera("4", false);
                     line.Camera("6", false);
                     plc.Write(PlcHeartbeat, 0, PlcHeartbeat.Length);
-                    Assert.Equal(0x50, Line.Read(plc, 10)[6]);
+                    Assert.Equal(new byte[] { 0x7e, 0x0a, 0x0a, 0x80, 0x12, 0x34, 0x50, 0x00, 0x0d, 0x0a }, Line.Read(plc, 10));
                     line.Camera("4", true);
                     plc.Write(PlcHeartbeat, 0, PlcHeartbeat.Length);
                     Assert.Equal(0x40, Line.Read(plc, 10)[6]);
                 }
+            }
+        }
+
+        [Fact]
+        public void Job7_AParcelIsUploadedThenItsHistoryRowMarkedUploaded()
+        {
+            DatabaseUpdateInfo update = null;
+            Action<EventData> onUpdate = data => update = (DatabaseUpdateInfo)data.Message;
+            EventCenter.Instance.Attatch(EventCenter.EventID.Msg_DataBase_Update, onUpdate);
+            try
+            {
+                using (var line = new Line("LineName", "N-3", "DeviceId", "77", "Floor", "2"))
+                {
+                    line.Start();
+                    line.Parcel(1.25, Line.Code("JD0001"));
+                    var parcel = JObject.Parse(line.NextParcel());
+                    Assert.Equal("100 JD0001 1.25 300 200 100 N-3 77 2", string.Join(" ",
+                        new[] { "billType", "billCode", "weight", "length", "width", "height", "lineName", "deviceId", "floor" }
+                            .Select(k => (string)parcel[k])));
+                    for (var i = 0; i < 50 && update == null; i++)
+                    {
+                        Thread.Sleep(100);
+                    }
+                    Assert.Equal("JD0001", update.Condition.Code);
+                    Assert.Equal(1, update.Values.Single(v => v.Field == "uploaded").Value);
+                }
+            }
+            finally
+            {
+                EventCenter.Instance.Dettach(EventCenter.EventID.Msg_DataBase_Update, onUpdate);
+            }
+        }
+
+        [Fact]
+        public void Job7_TheParcelFrameRules()
+        {
+            using (var line = new Line())
+            {
+                line.Start();
+                line.Parcel(1, Line.Code("noread"));
+                Assert.Equal("101", (string)JObject.Parse(line.NextParcel())["billType"]);
+                line.Parcel(1, Line.Code("Q1", SingleCodeInfo.CodeType.QRCode), Line.Code("B1"), Line.Code("B1"));
+                var parcel = JObject.Parse(line.NextParcel());
+                Assert.Equal("B1,Q1", (string)parcel["billCode"]);
+                Assert.Equal("105", (string)parcel["billType"]);
+                using (var plc = line.ConnectPlc())
+                {
+                    plc.Write(Line.Trolley(1, 0), 0, 23);
+                    Line.Read(plc, 23);
+                }
+                line.Parcel(1, Line.Code("B2"));
+                Assert.Equal(-1, (double)JObject.Parse(line.NextParcel())["weight"]);
             }
         }
 
@@ -98,6 +204,43 @@ namespace PlatformPlugin.Tests
                     Thread.Sleep(300);
                     line.Parcel(1, Line.Code("A3"));
                     Assert.Equal("0", (string)JObject.Parse(line.NextParcel())["carNum"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void Job9_AfterStopThePlcPortIsClosed()
+        {
+            using (var line = new Line())
+            {
+                line.Start();
+                line.Component.Stop();
+                Assert.Throws<SocketException>(() => line.ConnectPlc());
+            }
+        }
+
+        [Fact]
+        public void Job10_TheSettingsWindowSavesAFieldThatTheNextStartUses()
+        {
+            using (var line = new Line())
+            {
+                var moved = new TcpListener(IPAddress.Loopback, 0);
+                moved.Start();
+                try
+                {
+                    using (var form = line.Plugin.GetConfigWidget(new SolutionConfig()))
+                    {
+                        form.Show();
+                        var serverPort = form.Controls.Find("ServerPort", true)[0];
+                        Assert.Equal(((IPEndPoint)line.Sorting.LocalEndpoint).Port.ToString(), serverPort.Text);
+                        serverPort.Text = ((IPEndPoint)moved.LocalEndpoint).Port.ToString();
+                        ((Button)form.Controls.Find("Save", true)[0]).PerformClick();
+                    }
+                    Assert.Equal(0, line.Start(moved));
+                }
+                finally
+                {
+                    moved.Stop();
                 }
             }
         }
