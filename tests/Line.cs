@@ -99,9 +99,7 @@ namespace PlatformPlugin.Tests
         {
             var plc = new TcpClient();
             plc.Connect(IPAddress.Loopback, PlcPort);
-            var stream = plc.GetStream();
-            stream.ReadTimeout = 5000;
-            return stream;
+            return plc.GetStream();
         }
 
         public static byte[] Read(NetworkStream stream, int count)
