@@ -433,6 +433,11 @@ namespace PlatformPlugin
             {
                 handleQueueThread.Join();
             }
+            if (client != null)
+            {
+                client.RawReceiveHandler -= ReceiveTcpBytes;
+                client.Close();
+            }
         }
 
         /// <summary>

@@ -209,13 +209,20 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job9_AfterStopThePlcPortIsClosed()
+        public void Job9_AfterStopThePlcPortAndTheSortingServerLinkAreClosed()
         {
             using (var line = new Line())
             {
                 line.Start();
                 line.Component.Stop();
                 Assert.Throws<SocketException>(() => line.ConnectPlc());
+                // Past the first heartbeat, if it was sent, the link ends and no reconnect follows.
+                var buffer = new byte[4096];
+                line.SortingLink.ReadTimeout = 5000;
+                var read = line.SortingLink.Read(buffer, 0, buffer.Length);
+                Assert.Equal(0, read > 0 ? line.SortingLink.Read(buffer, 0, buffer.Length) : read);
+                Thread.Sleep(1500);
+                Assert.False(line.Sorting.Pending());
             }
         }
 

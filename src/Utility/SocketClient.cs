@@ -8,7 +8,7 @@ namespace PlatformPlugin.Utility
     /// <summary>
     /// The TCP client to the sorting server. While connected it sends HeartContent every
     /// HeartInterval ms, the first one on connecting; with autoReconnect it connects again in the
-    /// background whenever it is not connected.
+    /// background whenever it is not connected, until Close.
     /// </summary>
     public class SocketClient
     {
@@ -21,6 +21,7 @@ namespace PlatformPlugin.Utility
         private Thread keepAliveThread;
         // Set after a failed attempt, so that reconnecting logs only the first failure of a run.
         private bool failing;
+        private volatile bool closed;
 
         public event Action<byte[]> RawReceiveHandler;
 
@@ -80,6 +81,11 @@ namespace PlatformPlugin.Utility
             }
             lock (sync)
             {
+                if (closed)
+                {
+                    connection.Close();
+                    return false;
+                }
                 client = connection;
             }
             failing = false;
@@ -109,7 +115,7 @@ namespace PlatformPlugin.Utility
         private void KeepAlive()
         {
             var lastHeart = DateTime.MinValue;
-            while (true)
+            while (!closed)
             {
                 if (!IsConnected)
                 {
@@ -131,6 +137,23 @@ namespace PlatformPlugin.Utility
                     lastHeart = DateTime.Now;
                 }
                 Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Disconnects for good: the heartbeat and the reconnecting end.
+        /// </summary>
+        public void Close()
+        {
+            TcpClient connection;
+            lock (sync)
+            {
+                closed = true;
+                connection = client;
+            }
+            if (connection != null)
+            {
+                Drop(connection);
             }
         }
 
