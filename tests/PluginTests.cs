@@ -18,7 +18,7 @@ namespace PlatformPlugin.Tests
         private static readonly byte[] PlcHeartbeat = { 0x7e, 0x0a, 0x0a, 0x70, 0x12, 0x34, 0x00, 0x00, 0x0d, 0x0a };
 
         [Fact]
-        public void Job1_InitAddsTheComponent()
+        public void InitAddsTheComponent()
         {
             var plugin = new PluginEVDATRA();
             Assert.Empty(plugin.Components);
@@ -27,7 +27,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job2_StartSendsTheHeartbeatFromTheSettingsAndListensForThePlc()
+        public void StartSendsTheHeartbeatFromTheSettingsAndListensForThePlc()
         {
             using (var line = new Line("LineCode", "L-7", "DeviceCode", "42", "DeviceType", "SSP"))
             {
@@ -45,7 +45,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job2_WithThePlcPortTakenStartReturnsMinusOneAndTheHostGoesOn()
+        public void WithThePlcPortTakenStartReturnsMinusOneAndTheHostGoesOn()
         {
             using (var line = new Line())
             {
@@ -66,7 +66,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job3_ThePlcNotificationFollowsThePlcLink()
+        public void ThePlcNotificationFollowsThePlcLink()
         {
             using (var line = new Line())
             {
@@ -80,7 +80,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job4_ATrolleyFrameAfterJunkAndSplitOverTwoReadsIsAnsweredAsType60()
+        public void ATrolleyFrameAfterJunkAndSplitOverTwoReadsIsAnsweredAsType60()
         {
             using (var line = new Line())
             {
@@ -99,7 +99,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job4_AnUnknownFrameIsLoggedAndTheNextOneStillRead()
+        public void AnUnknownFrameIsLoggedAndTheNextOneStillRead()
         {
             using (var line = new Line())
             {
@@ -115,7 +115,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job5_6_TheHeartbeatReplyEchoesTheSequenceWithABitPerOfflineCamera()
+        public void TheHeartbeatReplyEchoesTheSequenceWithABitPerOfflineCamera()
         {
             using (var line = new Line())
             {
@@ -134,7 +134,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job7_AParcelIsUploadedThenItsHistoryRowMarkedUploaded()
+        public void AParcelIsUploadedThenItsHistoryRowMarkedUploaded()
         {
             DatabaseUpdateInfo update = null;
             Action<EventData> onUpdate = data => update = (DatabaseUpdateInfo)data.Message;
@@ -164,7 +164,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job7_TheParcelFrameRules()
+        public void TheParcelFrameRules()
         {
             using (var line = new Line())
             {
@@ -186,7 +186,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job7_AParcelIsBoundOnceToTheTrolleyThatArrivedInsideTheBindWindow()
+        public void AParcelIsBoundOnceToTheTrolleyThatArrivedInsideTheBindWindow()
         {
             using (var line = new Line())
             {
@@ -209,7 +209,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job9_AfterStopThePlcPortAndTheSortingServerLinkAreClosed()
+        public void AfterStopThePlcPortAndTheSortingServerLinkAreClosed()
         {
             using (var line = new Line())
             {
@@ -227,7 +227,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job10_TheSettingsWindowSavesAFieldThatTheNextStartUses()
+        public void TheSettingsWindowSavesAFieldThatTheNextStartUses()
         {
             using (var line = new Line())
             {
@@ -253,7 +253,7 @@ namespace PlatformPlugin.Tests
         }
 
         [Fact]
-        public void Job8_ServerRepliesAreCutByTheirLengthAndLogged()
+        public void ServerRepliesAreCutByTheirLengthAndLogged()
         {
             using (var line = new Line())
             {
