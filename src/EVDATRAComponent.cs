@@ -204,7 +204,7 @@ namespace PlatformPlugin
                 dataCache.AddRange(packet);
                 LogHelper.Log.DebugFormat(
                     "[PluginEVDATRA][EVDATRAComponent][OnMessageReceive] 接收到TCP数据Bytes: {0}.",
-                    BitConverter.ToString(packet.ToArray()));
+                    BitConverter.ToString(packet));
             }
         }
 
@@ -247,7 +247,7 @@ namespace PlatformPlugin
                     {
                         equipmentType = "SSP";
                     }
-                    equipmentCode = Convert.ToInt32(data[8]).ToString();
+                    equipmentCode = data[8].ToString();
                     weightMode = data[20];
 
                     // The trolley number is stamped with the local time it arrived. BindPackageID
@@ -291,7 +291,7 @@ namespace PlatformPlugin
                 {
                     LogHelper.Log.DebugFormat(
                         "[PluginEVDATRA][EVDATRAComponent][processReceive] 收到心跳包确认信息: {0}.",
-                        BitConverter.ToString(data.ToArray()));
+                        BitConverter.ToString(data));
 
                     if (sendaction == null)
                     {
@@ -309,7 +309,7 @@ namespace PlatformPlugin
                 {
                     LogHelper.Log.ErrorFormat(
                         "[PluginEVDATRA][EVDATRAComponent][processReceive] 收到未知的信息: {0}.",
-                        BitConverter.ToString(data.ToArray()));
+                        BitConverter.ToString(data));
                 }
                 Thread.Sleep(5);
             }
@@ -543,7 +543,7 @@ namespace PlatformPlugin
                     if (packageIdList.Count > 0)
                     {
                         packageIdInfo = packageIdList.Where(
-                            s => s.TimeStamp - codeTimeStamp > bindInterval[0] && s.TimeStamp - codeTimeStamp <= bindInterval[1]).FirstOrDefault(); ;
+                            s => s.TimeStamp - codeTimeStamp > bindInterval[0] && s.TimeStamp - codeTimeStamp <= bindInterval[1]).FirstOrDefault();
 
                     }
 
@@ -832,13 +832,13 @@ namespace PlatformPlugin
             packetmodel.coordinate = "";
             // billType is 105 for two or more codes, 101 for a single "noread", and 100 for one
             // real code or an empty list.
-            if (codeData.CodeList.ToArray().Length >= 2)
+            if (codeData.CodeList.Count >= 2)
             {
                 packetmodel.billType = "105";
             }
             else
             {
-                if (codeData.CodeList.ToArray().Length == 1 && codeData.CodeList[0] == "noread")
+                if (codeData.CodeList.Count == 1 && codeData.CodeList[0] == "noread")
                 {
                     packetmodel.billType = "101";
                 }
