@@ -135,8 +135,7 @@ namespace PlatformPlugin
             floor = doc.GetNodeAttr<int>("//CustomConfig/EVDATRAConfig", "Floor", 1);
             client = new SocketClient(serverIP, serverPort, true);
             client.RawReceiveHandler += ReceiveTcpBytes;
-            var heart = getHeartbeat();
-            client.HeartContent = heart;
+            client.HeartContent = getHeartbeat();
             client.HeartInterval = 5000;
             if (client.Connect() == 0)
             {
@@ -213,8 +212,6 @@ namespace PlatformPlugin
             while (isRunning)
             {
                 byte[] data = null;
-                Action taskaction = null;
-                Action sendaction = null;
                 lock (dataCache)
                 {
                     if (dataCache.Count > 0)
@@ -236,8 +233,7 @@ namespace PlatformPlugin
                 {
                     // Bytes 4 and 5 hold the trolley number big-endian, so they are reversed
                     // before BitConverter reads them. For example, 0x01 0x2C gives 300.
-                    ushort v = BitConverter.ToUInt16(data.Skip(4).Take(2).Reverse().ToArray(), 0);
-                    time = v.ToString();
+                    time = BitConverter.ToUInt16(data.Skip(4).Take(2).Reverse().ToArray(), 0).ToString();
                     //小车号来临时发送对应小车号确认包
                     if (data[7] == 0x01)
                     {
@@ -272,19 +268,15 @@ namespace PlatformPlugin
                             packageIdList.RemoveAt(0);
                         }
                     }
-                    if (taskaction == null)
+                    Task.Run(() =>
                     {
-                        taskaction = () =>
-                        {
-                            // The acknowledgement is the received frame echoed back with only the
-                            // type byte changed from 0x50 to 0x60. The lambda captures this
-                            // frame's own array, and a new array is made on each loop pass, so
-                            // changing it here does not touch the next frame.
-                            data[3] = 0x60;
-                            SendData(data);
-                        };
-                    }
-                    Task.Run(taskaction);
+                        // The acknowledgement is the received frame echoed back with only the
+                        // type byte changed from 0x50 to 0x60. The lambda captures this
+                        // frame's own array, and a new array is made on each loop pass, so
+                        // changing it here does not touch the next frame.
+                        data[3] = 0x60;
+                        SendData(data);
+                    });
                 }
                 else if (data.Length == heartlength && data[0] == 0x7e && data[1] == heartlength && data[2] == heartlength &&
                          data[3] == 0x70 && data[8] == 0x0d && data[9] == heartlength)
@@ -293,17 +285,12 @@ namespace PlatformPlugin
                         "[PluginEVDATRA][EVDATRAComponent][processReceive] 收到心跳包确认信息: {0}.",
                         BitConverter.ToString(data));
 
-                    if (sendaction == null)
+                    Task.Run(() =>
                     {
-                        sendaction = () =>
-                        {
-                            // The two sequence bytes are echoed unchanged, not reversed, so the
-                            // PLC can pair the reply with its heartbeat.
-                            var packageTime = data.Skip(4).Take(2).ToArray();
-                            SendPLCHeart(packageTime);
-                        };
-                    }
-                    Task.Run(sendaction);
+                        // The two sequence bytes are echoed unchanged, not reversed, so the
+                        // PLC can pair the reply with its heartbeat.
+                        SendPLCHeart(data.Skip(4).Take(2).ToArray());
+                    });
                 }
                 else
                 {
@@ -715,9 +702,7 @@ namespace PlatformPlugin
             packet.deviceType = deviceType;
             packet.isReady = true;
             string jsonstr = LogisticsPlatformTools.JsonHelper.SerializeObject(packet, false);
-            byte[] sendPacked = EncodePacket(Encoding.UTF8.GetBytes(jsonstr), 1930, 0);
-
-            return sendPacked;
+            return EncodePacket(Encoding.UTF8.GetBytes(jsonstr), 1930, 0);
         }
 
         /// <summary>
@@ -806,8 +791,7 @@ namespace PlatformPlugin
             DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
             long lTime = long.Parse(d + "0000");
             TimeSpan toNow = new TimeSpan(lTime);
-            DateTime dtResult = dtStart.Add(toNow);
-            return dtResult;
+            return dtStart.Add(toNow);
         }
 
 
@@ -905,8 +889,7 @@ namespace PlatformPlugin
 
             LogHelper.Log.InfoFormat("[PluginEVDATRA][EVDATRAComponent][BuildData] TCP上报条码信息: {0}.", jsonstr);
             // Parcel frames use message type 1980.
-            byte[] sendPacked = EncodePacket(Encoding.UTF8.GetBytes(jsonstr), 1980, codenum);
-            return sendPacked;
+            return EncodePacket(Encoding.UTF8.GetBytes(jsonstr), 1980, codenum);
         }
 
         private string GetUploadDirs(ImageStorageConfig.ImageSource imagetypeenum, string filename)
@@ -1015,16 +998,11 @@ namespace PlatformPlugin
         /// </summary>
         private byte[] Int32tobigduanBytes(int num)
         {
-            byte[] imgLenBytes = System.BitConverter.GetBytes(num);
-            imgLenBytes = imgLenBytes.Reverse().ToArray();
-            return imgLenBytes;
+            return System.BitConverter.GetBytes(num).Reverse().ToArray();
         }
         private int bigduanBytestoInt32(byte[] bytes)
         {
-
-            bytes = bytes.Reverse().ToArray();
-            int intValue = BitConverter.ToInt32(bytes, 0);
-            return intValue;
+            return BitConverter.ToInt32(bytes.Reverse().ToArray(), 0);
         }
 
 
