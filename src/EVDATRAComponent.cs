@@ -224,7 +224,7 @@ namespace PlatformPlugin
                     Thread.Sleep(5);
                     continue;
                 }
-                string time = "";
+                string carNum = "";
                 // A trolley frame is 23 bytes: 0x7E 0x0A, length byte 23, type 0x50, payload, and
                 // 0x0D 0x0A at bytes 21 and 22. The heartlength constant doubles as the 0x0A
                 // marker byte.
@@ -233,7 +233,7 @@ namespace PlatformPlugin
                 {
                     // Bytes 4 and 5 hold the trolley number big-endian, so they are reversed
                     // before BitConverter reads them. For example, 0x01 0x2C gives 300.
-                    time = BitConverter.ToUInt16(data.Skip(4).Take(2).Reverse().ToArray(), 0).ToString();
+                    carNum = BitConverter.ToUInt16(data.Skip(4).Take(2).Reverse().ToArray(), 0).ToString();
                     //小车号来临时发送对应小车号确认包
                     if (data[7] == 0x01)
                     {
@@ -251,13 +251,13 @@ namespace PlatformPlugin
                     var packageID =
                         new PackageIDMatch()
                         {
-                            PackageID = time,
+                            PackageID = carNum,
                             TimeStamp = DateTimeHelper.ToUnixTimeStamp(DateTime.Now)
                         };
                     lock (packageIdList)
                     {
                         packageIdList.Add(packageID);
-                        LogHelper.Log.InfoFormat("[PluginEVDATRA][EVDATRAComponent][processReceive] 收到小车号: {0}.",time);
+                        LogHelper.Log.InfoFormat("[PluginEVDATRA][EVDATRAComponent][processReceive] 收到小车号: {0}.",carNum);
 
                         // Only MaxQueueCount (64) unmatched trolley numbers are kept. The oldest
                         // is dropped so that new arrivals are never refused.
@@ -359,13 +359,13 @@ namespace PlatformPlugin
             using (MemoryStream ms = new MemoryStream(dataCache.ToArray()))
             using (BinaryReader reader = new BinaryReader(ms))
             {
-                byte[] barcodeBytes = reader.ReadBytes(packageLength);
+                byte[] frame = reader.ReadBytes(packageLength);
                 int rdDataLength = (int)(ms.Length - ms.Position);
                 //终止位不扔掉，扔掉之前的无效字节
                 dataCache.Clear();
                 dataCache.AddRange(reader.ReadBytes(rdDataLength));
 
-                return barcodeBytes;
+                return frame;
             }
         }
 
@@ -671,12 +671,12 @@ namespace PlatformPlugin
             int messageId = -1;
             while (isRunning)
             {
-                byte[] barcodeBytes = null;
+                byte[] body = null;
                 lock (clientDataCache)
                 {
-                    barcodeBytes = DecodePacket(out receiveType, out messageId);
+                    body = DecodePacket(out receiveType, out messageId);
                 }
-                if (barcodeBytes == null)
+                if (body == null)
                 {
                     Thread.Sleep(5);
                     continue;
@@ -684,7 +684,7 @@ namespace PlatformPlugin
                 LogHelper.Log.InfoFormat
                     ("[PluginEVDATRA][EVDATRAComponent][processReceive] " +
                         "解析获得数据: service: {0}, messageId: {1}, messageString: {2}.", receiveType, messageId,
-                        Encoding.UTF8.GetString(barcodeBytes));
+                        Encoding.UTF8.GetString(body));
                 Thread.Sleep(5);
             }
         }
@@ -1023,19 +1023,19 @@ namespace PlatformPlugin
             using (MemoryStream ms = new MemoryStream(clientDataCache.ToArray()))
             using (BinaryReader reader = new BinaryReader(ms))
             {
-                int imgLen = bigduanBytestoInt32(reader.ReadBytes(4));
+                int length = bigduanBytestoInt32(reader.ReadBytes(4));
                 int rdDataLength = (int)(ms.Length - ms.Position);
-                if (imgLen > rdDataLength)
+                if (length > rdDataLength)
                 {
                     return null;
                 }
                 receivetype = bigduanBytestoInt32(reader.ReadBytes(4));
                 messageid = bigduanBytestoInt32(reader.ReadBytes(4));
-                byte[] barcodeBytes = reader.ReadBytes(imgLen - 8);
+                byte[] body = reader.ReadBytes(length - 8);
                 clientDataCache.Clear();
                 rdDataLength = (int)(ms.Length - ms.Position);
                 clientDataCache.AddRange(reader.ReadBytes(rdDataLength));
-                return barcodeBytes;
+                return body;
             }
         }
 
