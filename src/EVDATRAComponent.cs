@@ -311,7 +311,7 @@ namespace PlatformPlugin
             List<byte> packet = new List<byte>();
             packet.Add(0x7e);
             packet.Add(0x0a);
-            packet.Add(0x0a);
+            packet.Add(heartlength);
             packet.Add(0x80);
             packet.Add(packageTime[0]);
             packet.Add(packageTime[1]);
